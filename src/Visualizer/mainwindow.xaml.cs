@@ -9,9 +9,7 @@ using System.IO.Ports;
 using Emgu;
 using Emgu.CV;
 using Emgu.CV.Structure;
-using Emgu.CV.Util;
 using Emgu.CV.CvEnum;
-using Emgu.CV.ML;
 using System.Runtime.InteropServices;
 using System.Security.RightsManagement;
 
