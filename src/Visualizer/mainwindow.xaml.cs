@@ -661,12 +661,11 @@ namespace Visualizer
                         if ((string)FFT_Graph_Button.Content == "Graph")
                         { //FFT visible
                             
-                            compute_fft(data);
-                            // The FFT history only advances visually on full one-second reads.
-                            // compute_fft still runs on shorter reads and shifts the intensity
-                            // history each time.
+                            // The FFT is computed and its history advanced only on full one-second
+                            // reads, since shorter reads give bands of zero width.
                             if (data.GetLength(1) == SAMPLING_RATE) //based on the current app configuration, on average, this should be the same as running averages in window length
                             {
+                                compute_fft(data);
                                 drawfft(intensities);
                             }
 
@@ -991,10 +990,9 @@ namespace Visualizer
                     Lower_Cutoff_Frequency_TextBox.Text = fL.ToString();
                     Upper_Cutoff_Frequency_TextBox.Text = fU.ToString();
 
-                    // Integer division happens before the conversion to double. Example: 1 and 50
-                    // give a centre of 25 rather than 25.5, a bandwidth of 49 and a Q of about
-                    // 0.51, and the normalised centre is 25/SAMPLING_RATE.
-                    double centre = (fL + fU) / 2; //value needed for center frequency
+                    // Example: 1 and 50 give a centre of 25.5, a bandwidth of 49 and a Q of about
+                    // 0.52, and the normalised centre is 25.5/SAMPLING_RATE.
+                    double centre = (fL + fU) / 2.0; //value needed for center frequency
                     double bw = Math.Abs(fU - fL); //absolute value needed if FreqL (lower cutoff) is above FreqU (upper cutoff)
 
                     // Three identical sections are cascaded in filter() to steepen the slopes.
@@ -1635,8 +1633,8 @@ namespace Visualizer
 
             int len = data.GetLength(1);
             // Integer division gives whole bins per Hz. Example: one second of data means incr 1,
-            // so each bin is 1 Hz and gamma uses bins 30 to 99. Less than one second of data gives
-            // 0, every band then has zero width and the average divides by zero.
+            // so each bin is 1 Hz and gamma uses bins 30 to 99. Only called on one-second reads,
+            // since less than one second would give 0 and bands of zero width.
             float incr = len / SAMPLING_RATE;
 
             for (int i = 0; i < 6; i++)
@@ -2106,7 +2104,7 @@ namespace Visualizer
                         if (sarr.GetLength(0) > 1)
                         {
                             int.TryParse(sarr[1], out device);
-                            if (device < 0 || device > System.Enum.GetNames(typeof(DEVICES)).Length)
+                            if (device < 0 || device >= System.Enum.GetNames(typeof(DEVICES)).Length)
                             {
                                 device = 0;
                             }

@@ -37,9 +37,8 @@ namespace Visualizer
 
             try
             {
-                // Reads config.txt from the working directory but writes lib/config.txt, so the
-                // two paths differ.
-                using (StreamReader sr = File.OpenText("config.txt"))
+                // Reads and writes lib/config.txt, where the main window keeps the settings.
+                using (StreamReader sr = File.OpenText("lib/config.txt"))
                 {
                 // Only the first line is read; fields are space separated, e.g. "8 0 1 2 0" is
                 // channels, device, mode, notch, hide flag.
