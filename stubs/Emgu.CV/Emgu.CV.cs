@@ -114,12 +114,30 @@ namespace Emgu.CV
         //one-pixel line (the app only draws thickness 1), clipped to the image before it is walked
         public static void Line(Mat img, Point pt1, Point pt2, MCvScalar color, int thickness)
         {
+            draw_line(img, pt1, pt2, img.pixel(color));
+        }
+
+        public static void Polylines(Mat img, Point[] pts, bool isClosed, MCvScalar color, int thickness)
+        {
+            byte[] p = img.pixel(color);
+            for (int i = 1; i < pts.Length; i++)
+            {
+                draw_line(img, pts[i - 1], pts[i], p);
+            }
+            if (isClosed && pts.Length > 1)
+            {
+                draw_line(img, pts[pts.Length - 1], pts[0], p);
+            }
+        }
+
+        //p is the colour as the image's channel bytes
+        static void draw_line(Mat img, Point pt1, Point pt2, byte[] p)
+        {
             double x0 = pt1.X, y0 = pt1.Y, x1 = pt2.X, y1 = pt2.Y;
             if (!clip(ref x0, ref y0, ref x1, ref y1, img.cols - 1, img.rows - 1))
             {
                 return;
             }
-            byte[] p = img.pixel(color);
             int steps = (int)Math.Ceiling(Math.Max(Math.Abs(x1 - x0), Math.Abs(y1 - y0)));
             for (int i = 0; i <= steps; i++)
             {
@@ -127,18 +145,6 @@ namespace Emgu.CV
                 int x = (int)Math.Round(x0 + t * (x1 - x0));
                 int y = (int)Math.Round(y0 + t * (y1 - y0));
                 Buffer.BlockCopy(p, 0, img.data, (y * img.cols + x) * img.channels, img.channels);
-            }
-        }
-
-        public static void Polylines(Mat img, Point[] pts, bool isClosed, MCvScalar color, int thickness)
-        {
-            for (int i = 1; i < pts.Length; i++)
-            {
-                Line(img, pts[i - 1], pts[i], color, thickness);
-            }
-            if (isClosed && pts.Length > 1)
-            {
-                Line(img, pts[pts.Length - 1], pts[0], color, thickness);
             }
         }
 
