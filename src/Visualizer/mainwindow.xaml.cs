@@ -181,6 +181,8 @@ namespace Visualizer
         //file name for online file stream
         string ofn = "proba.csv";
         FileStream filestream;
+        // Writes are queued without waiting; the last one is waited on before the file is closed.
+        System.Threading.Tasks.Task file_write;
 
         //lab streaming layer objects
         StreamInfo info;
@@ -198,6 +200,7 @@ namespace Visualizer
         //error dialogs
         private static bool new_log = false; //new log generated after crash
         private static string log_string = ""; //new log string extracted from event log
+        private static readonly object log_lock = new object(); //guards the two fields above, set on a pool thread
         EventLog myLog;  //application event log watched for crash reports
         //------------------------------------
         // Functions
@@ -407,10 +410,14 @@ namespace Visualizer
             sem.WaitOne();
 
             //write crash reports of this app found in the event log to file
-            if (new_log) {
-                File.AppendAllText("crash_report.txt", log_string);
-                Console.WriteLine(log_string);
-                new_log = false;
+            lock (log_lock)
+            {
+                if (new_log) {
+                    File.AppendAllText("crash_report.txt", log_string);
+                    Console.WriteLine(log_string);
+                    new_log = false;
+                    log_string = "";
+                }
             }
 
             // The first tick only shows the filter dialog, unless the config disables it, and
@@ -483,13 +490,15 @@ namespace Visualizer
 
                     // A zero in the second "other" row of the newest sample is treated as
                     // incompatible firmware; the dialog is modal and the app shuts down after
-                    // releasing the session.
+                    // releasing the session. The tick ends there, without restarting the timer.
                     if (data[I_OTHER_CHANNELS[1], data.GetLength(1) - 1] == 0)
                     {
                         Incompatible_firmware_dialog dialog = new Incompatible_firmware_dialog();
                         dialog.ShowDialog();
                         board_shim.release_session();
                         Application.Current.Shutdown();
+                        sem.Release();
+                        return;
                     }
 
                     // get_current_board_data returns the newest samples without removing them, so
@@ -591,6 +600,7 @@ namespace Visualizer
                             sw_fw.Reset();
 
                             //close current parsel and file, open next one based on new statrt time
+                            file_write.Wait();
                             filestream.Close();
                             // Every parcel gets its own time-stamped name and a fresh header, so
                             // each file can be read on its own.
@@ -614,7 +624,7 @@ namespace Visualizer
                             header += "Timestamp\n";
 
                             byte[] info1 = System.Text.Encoding.ASCII.GetBytes(header);
-                            filestream.WriteAsync(info1, 0, info1.Length);
+                            file_write = filestream.WriteAsync(info1, 0, info1.Length);
 
                             sw_fw.Start();
                         }
@@ -622,7 +632,7 @@ namespace Visualizer
                         // The batch text is written once per tick rather than once per sample,
                         // which keeps the number of file writes down.
                         byte[] info = System.Text.Encoding.ASCII.GetBytes(filestring);
-                        filestream.WriteAsync(info, 0, info.Length);
+                        file_write = filestream.WriteAsync(info, 0, info.Length);
                     }
                     
 
@@ -779,6 +789,14 @@ namespace Visualizer
             {
                 IMU_Signal_Button.Content = "IMU signal";
                 IMU_View.Visibility = Visibility.Hidden;
+            }
+
+            // Leaving the impedance view for config switches the board back to EEG mode, as
+            // Impedance_EEG does, since Update then returns to the graph.
+            if (Impedance_View.IsVisible)
+            {
+                Test_External_Button.Content = "Generate test signal";
+                board_shim.config_board(BoardShim.MindroveWifiConfigMode.EEG_MODE);
             }
 
             Impedance_EEG_Button.Content = "EEG";
@@ -1223,7 +1241,8 @@ namespace Visualizer
         {
 
             // Stopping: the file is closed under the semaphore, so no tick writes into a closed
-            // stream. Impedance is only re-enabled for devices other than the 8-channel one.
+            // stream. Impedance is only re-enabled for devices other than the 8-channel one, and
+            // neither is re-enabled while a stream is still running. Pending writes finish first.
             if ((string)Record_Save_Button.Content == "Save")
             {
 
@@ -1231,11 +1250,12 @@ namespace Visualizer
                 sw_fw.Reset();
                 Record_Save_Button.Content = "Record";
                 Record_Save_Button.Background = new SolidColorBrush(Color.FromArgb(255, 224, 224, 224));
-                if (N_active_channels != 8)
+                if (N_active_channels != 8 && !streaming_in_progress)
                 {
                     Impedance_EEG_Button.IsEnabled = true;
                 }
-                Config_Button.IsEnabled = true;
+                Config_Button.IsEnabled = !streaming_in_progress;
+                file_write.Wait();
                 filestream.Close();
                 writing_in_progress = false;
                 sem.Release();
@@ -1279,7 +1299,7 @@ namespace Visualizer
 
 
                     byte[] info1 = System.Text.Encoding.ASCII.GetBytes(header);
-                    filestream.WriteAsync(info1, 0, info1.Length);
+                    file_write = filestream.WriteAsync(info1, 0, info1.Length);
 
                     // Recording is flagged only after the header write has been queued, so sample
                     // rows always follow the header.
@@ -1307,11 +1327,12 @@ namespace Visualizer
                 streaming_in_progress = false;
                 Stream_Button.Content = "Start stream";
                 Stream_Button.Background = new SolidColorBrush(Color.FromArgb(255, 224, 224, 224));
-                if (N_active_channels != 8)
+                // A recording still running keeps config and impedance locked.
+                if (N_active_channels != 8 && !writing_in_progress)
                 {
                     Impedance_EEG_Button.IsEnabled = true;
                 }
-                Config_Button.IsEnabled = true;
+                Config_Button.IsEnabled = !writing_in_progress;
             }
             else
             {
@@ -1374,11 +1395,17 @@ namespace Visualizer
 
         /// <summary>
         /// The session is released under the semaphore, so no tick is reading from the board while
-        /// it is torn down.
+        /// it is torn down. A running recording is closed first, after its queued writes.
         /// </summary>
         void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             sem.WaitOne();
+            if (writing_in_progress)
+            {
+                file_write.Wait();
+                filestream.Close();
+                writing_in_progress = false;
+            }
             if (board_shim.is_prepared())
             {
                 try
@@ -1795,8 +1822,9 @@ namespace Visualizer
             }
 
             // The bitmap is copied before taking its handle. The handle is deleted after
-            // conversion, as in ToBitmapSource.
-            System.Drawing.Bitmap source = new System.Drawing.Bitmap(canvas2.Bitmap);
+            // conversion, as in ToBitmapSource, and both bitmaps are disposed.
+            System.Drawing.Bitmap frame = canvas2.Bitmap;
+            System.Drawing.Bitmap source = new System.Drawing.Bitmap(frame);
 
             IntPtr ptr = source.GetHbitmap(); //obtain the Hbitmap
 
@@ -1808,6 +1836,8 @@ namespace Visualizer
 
             ffttodisp2.Source = bs;
             DeleteObject(ptr); //release the HBitmap
+            source.Dispose();
+            frame.Dispose();
 
         }
 
@@ -2048,17 +2078,18 @@ namespace Visualizer
         private void Stretch_In_Callback()
         {
 
+            int old_width = seconds * SAMPLING_RATE;
             seconds = seconds == 20 ? 20 : seconds + 1;
             if (seconds == 20)
             { Stretch_In_Button.IsEnabled = false; }
             Stretch_Out_Button.IsEnabled = true;
             StretchLabel.Content = "Timespan: " + seconds.ToString() + " s";
 
-            // Stale sweep samples beyond the new width would otherwise show up when the timespan
-            // grows. The range from seconds*SAMPLING_RATE to the end is zeroed.
-            for (int i = 0; i < I_EEG_CHANNELS.GetLength(0); i++)
+            // Stale sweep samples beyond the old width would otherwise show up when the timespan
+            // grows. The range from the old width to the end is zeroed in every row, IMU included.
+            for (int i = 0; i < drawing_buffer.GetLength(0); i++)
             {
-                for (int j = seconds * SAMPLING_RATE; j < N_DATA; j++)
+                for (int j = old_width; j < N_DATA; j++)
                 {
                     drawing_buffer[i, j] = 0;
                 }
@@ -2245,7 +2276,7 @@ namespace Visualizer
                                 f.append_child_value("type", "IIR");
                                 f.append_child_value("design", "Biquad");
                                 f.append_child_value("center", (filters[j + 1].getFc()*SAMPLING_RATE).ToString());
-                                f.append_child_value("bandwidth", (1.0 / filters[j + 1].getQ()).ToString()); //Q is defined as fc/dF, so the invertsed Q is dF in case of fc = 50/60 Hz
+                                f.append_child_value("bandwidth", (filters[j + 1].getFc() * SAMPLING_RATE / filters[j + 1].getQ()).ToString()); //Q is defined as fc/dF, so dF in Hz is fc/Q
                                 f.append_child_value("order", "2");
                             }
                         }
@@ -2258,7 +2289,7 @@ namespace Visualizer
                                 f.append_child_value("type", "IIR");
                                 f.append_child_value("design", "Biquad");
                                 f.append_child_value("center", (filters[j + 6].getFc()*SAMPLING_RATE).ToString());
-                                f.append_child_value("bandwidth", (1.0 / filters[j + 6].getQ()).ToString());
+                                f.append_child_value("bandwidth", (filters[j + 6].getFc() * SAMPLING_RATE / filters[j + 6].getQ()).ToString());
                                 f.append_child_value("order", "2");
                             }
                         }
@@ -2346,18 +2377,21 @@ namespace Visualizer
 
             // The event arguments are not used. The newest Application entry is read instead and
             // kept only when it mentions Visualizer.exe. The static flag hands it to the next
-            // timer tick, which writes it on the UI thread.
+            // timer tick, which writes it on the UI thread. Reports not yet written are kept.
             EventLog log = new EventLog("Application");
             int size = log.Entries.Count - 1;
-            log_string = log.Entries[size].Message;
+            string message = log.Entries[size].Message;
             log.Close();
 
-            if (!log_string.Contains("Visualizer.exe"))
+            if (!message.Contains("Visualizer.exe"))
             {
-                log_string = "";
                 return;
             }
-            new_log = true;
+            lock (log_lock)
+            {
+                log_string += message;
+                new_log = true;
+            }
         }
     }
 }

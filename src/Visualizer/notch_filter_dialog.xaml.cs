@@ -45,13 +45,12 @@ namespace Visualizer
                 string[] values = sr.ReadLine().Split(' ');
                 if (values.GetLength(0) >0)
                     {   
-                        // A field that fails to parse sets its value to 0, not back to the
-                        // default.
-                        int.TryParse(values[0],out N_CH);
+                        // A field that fails to parse goes back to its default.
+                        if (!int.TryParse(values[0],out N_CH)) {N_CH = N_CH_DEFAULT;}
                         if (values.GetLength(0)>1) 
                         {
                             int.TryParse(values[1],out DEVICE);
-                            if (values.GetLength(0)>2){int.TryParse(values[2],out MODE);}
+                            if (values.GetLength(0)>2){if (!int.TryParse(values[2],out MODE)) {MODE = 1;}}
                             }
                     }
                 }   
@@ -72,8 +71,8 @@ namespace Visualizer
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {   
-            // Closing always reports false, including the close that follows OK.
-            DialogResult = false; 
+            // Closing without OK reports false; the close that follows OK keeps true.
+            if (DialogResult != true) {DialogResult = false;}
         }
 
 
