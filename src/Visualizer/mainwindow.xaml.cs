@@ -5,13 +5,11 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Ports;
 using Emgu;
 using Emgu.CV;
 using Emgu.CV.Structure;
 using Emgu.CV.CvEnum;
 using System.Runtime.InteropServices;
-using System.Security.RightsManagement;
 
 using System.Windows.Media.Imaging;
 
@@ -283,8 +281,8 @@ namespace Visualizer
             for (int i = 0; i < 5; ++i) {
                 // i*64 gives 0 to 256. 256 is clamped to 255 so the byte conversion fits. The
                 // result is a ramp from blue to magenta over five bands.
-                char c1 = (char)(i * 64);
-                c1 = c1 == 256 ? (char)255 : c1;
+                int c1 = i * 64;
+                c1 = c1 == 256 ? 255 : c1;
                 string hex = System.Convert.ToByte(c1).ToString("x2");
                 string code = "#ff" + hex + "00ff";
                 violets[i] = (Brush)new BrushConverter().ConvertFrom(code);
@@ -382,7 +380,7 @@ namespace Visualizer
             timer = new DispatcherTimer();
             // About 17 ms between ticks. Each tick pulls everything that arrived since the last
             // one, so the exact period only affects smoothness.
-            timer.Interval = TimeSpan.FromMilliseconds(15+2);
+            timer.Interval = TimeSpan.FromMilliseconds(17);
             timer.Tick += timer_Tick;
             timer.Start();
 
@@ -1267,7 +1265,7 @@ namespace Visualizer
                 Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
 
                 dlg.Filter = "CSV file (*.csv)|*.csv";
-                dlg.InitialDirectory = Directory.GetCurrentDirectory(); ;
+                dlg.InitialDirectory = Directory.GetCurrentDirectory();
 
                 Nullable<bool> result = dlg.ShowDialog();
                 if (result == true)
@@ -1848,7 +1846,7 @@ namespace Visualizer
             int w = (int)(MainGrid.ActualWidth);
             // 6-channel devices show 9 bars and all others 6. The loop starts at 9-ncol, which is
             // 0 or 3, runs to 9 and skips index 6.
-            int ncol = N_active_channels == 6 ? 3 * 3 : 2 * 3;
+            int ncol = N_active_channels == 6 ? 9 : 6;
             int barwidth = (int)(MainGrid.ActualWidth / ncol);
             int h = (int)(MainGrid.ActualHeight - 110);
             int shift = 10;
@@ -1866,9 +1864,8 @@ namespace Visualizer
                     double acc = 0;
                     for (int i = 0; i < l; i++)
                     {
-                        // Reads board row 8+j, since the two N_active_channels terms cancel.
                         // Impedance rows are addressed by fixed position after the 8 EEG rows.
-                        acc += data[8 - N_active_channels + N_active_channels + j, i];
+                        acc += data[8 + j, i];
                     }
 
                     // The mean over the batch divided by 500 gives the shown kOhm value. Negative
@@ -2232,7 +2229,7 @@ namespace Visualizer
                 //channels (based on visualizer)
                 for (int i = 0; i < N_active_channels; i++)
                 {
-                    visible_channels[i] = (int)i;
+                    visible_channels[i] = i;
                     XMLElement c = channels.append_child("channel");
                     c.append_child_value("unit", "microvolts");
                     c.append_child_value("scaling_factor", "0.0045");
