@@ -1140,7 +1140,7 @@ namespace Visualizer
 
                 // Timespan is kept between 1 and 20 s, and the stretch buttons are enabled only
                 // where a step remains.
-                if (seconds < 20)
+                if (seconds < BUFFER_WINDOW)
                 {
                     Stretch_In_Button.IsEnabled = true;
                 }
@@ -2019,7 +2019,7 @@ namespace Visualizer
             Zoom_Default_Button.IsEnabled = true;
             Zoom_Out_Button.IsEnabled = true;
             ZoomLabel.Visibility = Visibility.Visible;
-            if (seconds < 20)
+            if (seconds < BUFFER_WINDOW)
             {
                 Stretch_In_Button.IsEnabled = true;
             }
@@ -2076,8 +2076,8 @@ namespace Visualizer
         {
 
             int old_width = seconds * SAMPLING_RATE;
-            seconds = seconds == 20 ? 20 : seconds + 1;
-            if (seconds == 20)
+            seconds = seconds == BUFFER_WINDOW ? BUFFER_WINDOW : seconds + 1;
+            if (seconds == BUFFER_WINDOW)
             { Stretch_In_Button.IsEnabled = false; }
             Stretch_Out_Button.IsEnabled = true;
             StretchLabel.Content = "Timespan: " + seconds.ToString() + " s";
@@ -2204,7 +2204,7 @@ namespace Visualizer
                 visible_channels = new int[N_active_channels + I_ACCEL_CHANNELS.GetLength(0) + I_GYRO_CHANNELS.GetLength(0) + 3]; //package number and 2 MCU-based
 
                 //declaration of stream
-                info = new StreamInfo("MindRoveStream", "EEG", visible_channels.GetLength(0), 500, channel_format_t.cf_double64, "0");
+                info = new StreamInfo("MindRoveStream", "EEG", visible_channels.GetLength(0), SAMPLING_RATE, channel_format_t.cf_double64, "0");
                 info.desc().append_child_value("manufacturer", "Neurovo");
 
                 if (device == (int)DEVICES.armband_legband_8ch)
