@@ -77,8 +77,10 @@ namespace Visualizer
         }
         int device = DEVICE_DEFAULT;
 
+        //file rollover time in minutes, 0 for one file per recording
+        int recording_duration = 0;
+
         //defining color scheme
-        int rd = 0;
         Brush red = (Brush)new BrushConverter().ConvertFrom("#ffdd4400");
         Brush yellow = (Brush)new BrushConverter().ConvertFrom("#ffffcc00");
         Brush green = (Brush)new BrushConverter().ConvertFrom("#ff44aa00");
@@ -589,10 +591,10 @@ namespace Visualizer
                     //write to file
                     if (writing_in_progress)
                     {
-                        // rd is the rollover length in minutes, and 0 means one file per
-                        // recording. Example: rd=5 closes the file once 300000 ms have passed
-                        // since the last file was opened.
-                        if (rd != 0 && sw_fw.ElapsedMilliseconds >= 1000 * 60 * rd)
+                        // recording_duration is the rollover length in minutes, and 0 means one
+                        // file per recording. Example: 5 closes the file once 300000 ms have
+                        // passed since the last file was opened.
+                        if (recording_duration != 0 && sw_fw.ElapsedMilliseconds >= 1000 * 60 * recording_duration)
                         {
                             
                             sw_fw.Reset();
@@ -868,31 +870,31 @@ namespace Visualizer
             }
 
             //File writing rollover time
-            if (rd == 1)
+            if (recording_duration == 1)
             {
                 Recording_Duration_ComboBox.SelectedIndex = 1;
             }
-            else if (rd == 5)
+            else if (recording_duration == 5)
             {
                 Recording_Duration_ComboBox.SelectedIndex = 2;
             }
-            else if (rd == 10)
+            else if (recording_duration == 10)
             {
                 Recording_Duration_ComboBox.SelectedIndex = 3;
             }
-            else if (rd == 15)
+            else if (recording_duration == 15)
             {
                 Recording_Duration_ComboBox.SelectedIndex = 4;
             }
-            else if (rd == 30)
+            else if (recording_duration == 30)
             {
                 Recording_Duration_ComboBox.SelectedIndex = 5;
             }
-            else if (rd == 45)
+            else if (recording_duration == 45)
             {
                 Recording_Duration_ComboBox.SelectedIndex = 6;
             }
-            else if (rd == 60)
+            else if (recording_duration == 60)
             {
                 Recording_Duration_ComboBox.SelectedIndex = 7;
             }
@@ -1030,11 +1032,11 @@ namespace Visualizer
             {
                 // The combo box only offers numbers or "None", so the parse cannot fail on its
                 // values.
-                rd = int.Parse(s);
+                recording_duration = int.Parse(s);
             }
             else
             {
-                rd = 0;
+                recording_duration = 0;
             }
 
 
@@ -1652,8 +1654,8 @@ namespace Visualizer
         {
 
             //define boundaries of what is delta, theta, alpha, beta, and gamma, and how many frequency components are there, compute resolution
-            int[] y = new int[] { 0, 4, 7, 13, 30, 100 };
-            int[] x = new int[6];
+            int[] band_limits_hz = new int[] { 0, 4, 7, 13, 30, 100 };
+            int[] band_limits_bins = new int[6];
             int buffer_size = INTENSITY_WINDOW - 1;
 
             int len = data.GetLength(1);
@@ -1664,7 +1666,7 @@ namespace Visualizer
 
             for (int i = 0; i < 6; i++)
             {
-                x[i] = (int)(y[i] * (incr));
+                band_limits_bins[i] = (int)(band_limits_hz[i] * (incr));
             }
 
             double[] amp_acc = new double[len / 2 + 1];
@@ -1708,11 +1710,11 @@ namespace Visualizer
                     intensities[i, j] = intensities[i, j + 1];
                 }
                 intensities[i, buffer_size] = 0;
-                int ll = x[i + 1] - x[i];
+                int ll = band_limits_bins[i + 1] - band_limits_bins[i];
 
                 for (int j = 0; j < ll; j++)
                 {
-                    intensities[i, buffer_size] = intensities[i, buffer_size] + amp_acc[x[i] + j];
+                    intensities[i, buffer_size] = intensities[i, buffer_size] + amp_acc[band_limits_bins[i] + j];
                 }
                 if (i == 0)
                 {
@@ -1767,7 +1769,7 @@ namespace Visualizer
             int heightinc = h2 / 5;
             int w1 = (int)(FFT_Instance.ActualWidth);
             int w2 = (int)(FFT_History.ActualWidth - 90);
-            int heightsplit = (w1 - 10 * shift) / 5;
+            int rect_width = (w1 - 10 * shift) / 5;
 
             ffttodisp1.Children.Clear();
             ffttodisp1.Width = w1;
@@ -1780,13 +1782,13 @@ namespace Visualizer
 
             for (int i = 0; i < 5; i++)
             {
-                int xshift = i * (2 * shift + heightsplit) + shift;
+                int xshift = i * (2 * shift + rect_width) + shift;
                 // Bar height is relative to the tallest band. 30 px is kept free above the tallest
                 // bar.
                 int height = (int)(fft_bar[i] * (h1-30));
 
                 System.Windows.Shapes.Rectangle rect = new System.Windows.Shapes.Rectangle();
-                rect.Width = heightsplit;
+                rect.Width = rect_width;
                 rect.Height = height;
 
                 rect.RadiusX = 10;
@@ -1850,7 +1852,7 @@ namespace Visualizer
             int barwidth = (int)(MainGrid.ActualWidth / ncol);
             int h = (int)(MainGrid.ActualHeight - 110);
             int shift = 10;
-            int heightsplit = (int)(0.66 * barwidth);
+            int rect_width = (int)(0.66 * barwidth);
 
             imptodisp.Children.Clear();
             imptodisp.Width = w;
@@ -1878,7 +1880,7 @@ namespace Visualizer
                     // then 3.
                     int x = j > 6 ? j - 1 : j;
                     x = ncol == 6 ? x - 3 : x;
-                    int xshift = x * barwidth + (barwidth - heightsplit) / 2; //center bars
+                    int xshift = x * barwidth + (barwidth - rect_width) / 2; //center bars
                     int vrRaw = h - 2 * shift;
 
                     // Bars saturate at 400, the top of the range, while the label still shows the
@@ -1928,7 +1930,7 @@ namespace Visualizer
 
 
                     System.Windows.Shapes.Rectangle rect = new System.Windows.Shapes.Rectangle();
-                    rect.Width = heightsplit;
+                    rect.Width = rect_width;
                     rect.Height = height1;
 
                     rect.RadiusX = 10;
